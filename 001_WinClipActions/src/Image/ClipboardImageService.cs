@@ -1,0 +1,80 @@
+using System.Drawing;
+using System.IO;
+using System.Runtime.Versioning;
+using System.Windows;
+using System.Windows.Media.Imaging;
+
+namespace WinClip.Actions.Image
+{
+    /// <summary>
+    /// Reads the clipboard image via WPF's <see cref="Clipboard"/> API and either
+    /// saves it to disk (PNG) or converts it to a <see cref="Bitmap"/> for OCR.
+    /// Returns null on any failure — caller must handle gracefully.
+    /// </summary>
+    [SupportedOSPlatform("windows")]
+    public static class ClipboardImageService
+    {
+        /// <summary>
+        /// Clipboard access throws when another process holds the clipboard, so that case is
+        /// reported as "no image".
+        /// </summary>
+        public static bool HasClipboardImage()
+        {
+            try { return Clipboard.ContainsImage(); }
+            catch { return false; }
+        }
+
+        /// <summary>
+        /// Returns the number of bytes written, or null if no image or save failed.
+        /// </summary>
+        public static long? SaveAsPng(string targetPath)
+        {
+            // Checked first, so an empty clipboard returns null without creating the target file.
+            if (!HasClipboardImage()) return null;
+
+            try
+            {
+                var source = Clipboard.GetImage();
+                if (source is null) return null;
+
+                // The file is created before encoding, so if encoding fails after this point a
+                // partial file may remain while null is returned.
+                using var fs = File.Create(targetPath);
+                var encoder = new PngBitmapEncoder();
+                encoder.Frames.Add(BitmapFrame.Create(source));
+                encoder.Save(fs);
+                // Flushes before reading Length so the returned byte count covers everything the
+                // encoder wrote.
+                fs.Flush();
+                return fs.Length;
+            }
+            catch
+            {
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Converts the clipboard WPF image to a System.Drawing.Bitmap for OCR
+        /// and other non-UI uses. Caller is responsible for disposing the result.
+        /// </summary>
+        private static Bitmap? ToBitmap(BitmapSource source)
+        {
+            // Goes through PNG in memory so GDI+ can load a WPF BitmapSource without converting
+            // pixel formats by hand.
+            using var ms = new MemoryStream();
+            var encoder = new PngBitmapEncoder();
+            encoder.Frames.Add(BitmapFrame.Create(source));
+            encoder.Save(ms);
+            // Rewinds the stream so the Bitmap constructor reads from the start of the PNG data.
+            ms.Position = 0;
+            return new Bitmap(ms);
+        }
+
+        /// <summary>
+        /// Suggested default filename based on the current local timestamp.
+        /// </summary>
+        public static string SuggestedFilename() =>
+            $"clipboard-{DateTime.Now:yyyyMMdd-HHmmss}.png";
+    }
+}
