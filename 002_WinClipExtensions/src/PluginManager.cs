@@ -1,7 +1,6 @@
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
 using WinClip.Actions;
-using WinClip.Core.Models;
 using WinClip.Core.Services;
 
 namespace WinClip.Extensions;
@@ -54,7 +53,7 @@ public class PluginManager : IDisposable
                 // Fall back to finding directory by searching for manifest path
                 extensionDir = Directory.GetDirectories(extensionsDirectory)
                     .FirstOrDefault(d => File.Exists(Path.Combine(d, "plugin.json")) &&
-                        ExtensionManifest.LoadFrom(Path.Combine(d, "plugin.json")).Id == manifest.Id)
+                        ManifestIdOf(d) == manifest.Id)
                     ?? extensionDir;
             }
 
@@ -119,6 +118,16 @@ public class PluginManager : IDisposable
         foreach (var a in ext.Actions)
             _actionRegistry.UnregisterAction(a.Name);
         return true;
+    }
+
+    /// <summary>
+    /// The id in a folder's plugin.json, or null when it can't be read, so a corrupt manifest in
+    /// another folder does not stop this extension from loading.
+    /// </summary>
+    private static string? ManifestIdOf(string directory)
+    {
+        try { return ExtensionManifest.LoadFrom(Path.Combine(directory, "plugin.json")).Id; }
+        catch (Exception) { return null; }
     }
 
     private ExtensionContext CreateContext(ExtensionManifest manifest)

@@ -89,9 +89,9 @@ namespace WinClip.Actions.AI
                     // show it when the clipboard write fails. AutoPaste stays off because nothing
                     // was placed on the clipboard to paste.
                     return new ActionResult(
-                        Success: true,
-                        Message: $"AI_RESULT_NO_CLIPBOARD::{result}",
-                        AutoPaste: false);
+                        success: true,
+                        message: $"AI_RESULT_NO_CLIPBOARD::{result}",
+                        autoPaste: false);
                 }
 
                 return IsInPlaceTransform

@@ -1,0 +1,7 @@
+namespace WinClip.Actions;
+
+public enum JsonFormatMode
+{
+    Prettify,
+    Minify
+}

@@ -1,0 +1,9 @@
+namespace WinClip.Actions;
+
+public enum LineSortMode
+{
+    SortAscending,
+    SortDescending,
+    RemoveDuplicates,
+    Reverse
+}

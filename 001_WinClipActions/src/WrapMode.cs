@@ -1,0 +1,7 @@
+namespace WinClip.Actions;
+
+public enum WrapMode
+{
+    Wrap,
+    Unwrap
+}
