@@ -51,10 +51,13 @@ namespace WinClip.Actions.AI
             var openAIKey = _configuration["AI:OpenAI:ApiKey"];
             var claudeKey = _configuration["AI:Claude:ApiKey"];
             var lmStudioEndpoint = _configuration["AI:LMStudio:Endpoint"];
+            // Ollama needs neither key nor endpoint, so choosing it is its configuration.
+            var ollamaChosen = string.Equals(_configuration["AI:Provider"], "ollama", StringComparison.OrdinalIgnoreCase)
+                || !string.IsNullOrWhiteSpace(_configuration["AI:Ollama:Endpoint"]);
 
             // Any one provider setting counts as configured. This does not check that it belongs
             // to the provider actually in use.
-            return !string.IsNullOrWhiteSpace(openAIKey) || !string.IsNullOrWhiteSpace(claudeKey) || !string.IsNullOrWhiteSpace(lmStudioEndpoint);
+            return !string.IsNullOrWhiteSpace(openAIKey) || !string.IsNullOrWhiteSpace(claudeKey) || !string.IsNullOrWhiteSpace(lmStudioEndpoint) || ollamaChosen;
         }
 
         public async Task<ActionResult> ExecuteAsync(string selectedText, ActionContext? context = null)

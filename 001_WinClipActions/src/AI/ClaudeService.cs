@@ -76,7 +76,9 @@ namespace WinClip.Actions.AI
                     Temperature = temperatureValue
                 };
 
-                using var httpRequest = new HttpRequestMessage(HttpMethod.Post, ClaudeApiUrl);
+                // AI:Claude:Endpoint replaces the full messages URL, e.g. to reach a proxy.
+                var apiUrl = _configuration["AI:Claude:Endpoint"] is { Length: > 0 } endpoint ? endpoint : ClaudeApiUrl;
+                using var httpRequest = new HttpRequestMessage(HttpMethod.Post, apiUrl);
                 httpRequest.Content = JsonContent.Create(request);
                 // The key and version go in per-request headers, so the shared HttpClient keeps no
                 // credentials of its own.

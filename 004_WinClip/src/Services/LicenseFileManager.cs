@@ -318,13 +318,13 @@ public sealed class LicenseFileManager : ILicenseManager
 
     private LicenseInfo BuildLicense(string fileText, LicenseFileVerdict verdict, DateTime now)
         => new(
-            Key: fileText,
-            CustomerEmail: string.Empty,
-            Status: LicenseStatus.Pro,
-            DeviceId: DeviceId,
-            MachineCount: 0,
-            ExpiresAt: verdict.ExpiresAt,
-            LastValidated: now);
+            key: fileText,
+            email: string.Empty,
+            status: LicenseStatus.Pro,
+            deviceId: DeviceId,
+            activationCount: 0,
+            expiresAt: verdict.ExpiresAt,
+            lastValidated: now);
 
     /// <summary>
     /// Any unlisted failure, such as a bad signature, unsupported algorithm or unreadable payload,

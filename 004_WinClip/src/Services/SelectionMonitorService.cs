@@ -15,13 +15,12 @@ public sealed class SelectionMonitorService : ISelectionMonitorService, IDisposa
     private readonly HookManager _hookManager;
     /// <summary>
     /// The detector treats two presses within 500 ms as a double-click and a press-to-release move
-    /// beyond 10 pixels as a drag; the rules for applying the duration limit live inside
-    /// SelectionDetector.
+    /// beyond 10 pixels as a drag; a drag held longer than 15 seconds is not taken as a selection.
     /// </summary>
     private readonly SelectionDetector _selectionDetector = new(
         doubleClickMs: 500,
         dragDistanceThreshold: 10,
-        maxSelectionDurationMs: 15);
+        maxSelectionDurationMs: 15_000);
     private readonly object _lockObject = new();
     private Timer? _watchdogTimer;
     private bool _isRunning;

@@ -240,10 +240,10 @@ public static class PopupTheme
 
     public static PopupThemeColors GetColors(PopupThemeKind kind)
     {
-        // FollowSystem is swapped for Light or Dark before the switch. A FollowSystem value
+        // System is swapped for Light or Dark before the switch. A System value
         // therefore never reaches the discard arm, and the registry is read again on every call
         // rather than cached.
-        if (kind == PopupThemeKind.FollowSystem)
+        if (kind == PopupThemeKind.System)
             kind = ThemeDetector.GetSystemDefault();
 
         // Every kind except Light resolves to the Midnight palette, including unknown enum values
