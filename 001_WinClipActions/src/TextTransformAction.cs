@@ -10,6 +10,7 @@ public class TextTransformAction : IAction
         PascalCase,
         CamelCase,
         SnakeCase,
+        KebabCase,
         Trim
     }
 
@@ -28,6 +29,7 @@ public class TextTransformAction : IAction
         TransformKind.PascalCase => "PascalCase",
         TransformKind.CamelCase => "camelCase",
         TransformKind.SnakeCase => "snake_case",
+        TransformKind.KebabCase => "kebab-case",
         TransformKind.Trim => "Trim",
         _ => "Transform"
     };
@@ -53,6 +55,7 @@ public class TextTransformAction : IAction
             TransformKind.PascalCase => ToPascalCase(selectedText),
             TransformKind.CamelCase => ToCamelCase(selectedText),
             TransformKind.SnakeCase => ToSnakeCase(selectedText),
+            TransformKind.KebabCase => ToKebabCase(selectedText),
             TransformKind.Trim => selectedText.Trim(),
             _ => selectedText
         };
@@ -112,4 +115,9 @@ public class TextTransformAction : IAction
         var normalized = System.Text.RegularExpressions.Regex.Replace(withUnderscores, @"[^a-zA-Z0-9]+", "_");
         return normalized.Trim('_').ToLowerInvariant();
     }
+
+    /// <summary>
+    /// Same word boundaries as snake_case, joined with hyphens: "myHTTP value" becomes "my-http-value".
+    /// </summary>
+    private static string ToKebabCase(string text) => ToSnakeCase(text).Replace('_', '-');
 }

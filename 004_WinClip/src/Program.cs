@@ -21,6 +21,9 @@ public class Program
     public static void Main(string[] args)
     {
         var host = Host.CreateDefaultBuilder(args)
+            // appsettings.json is read beside the program, where SyncAISettingsToAppSettings writes it,
+            // whatever folder Windows starts the program in.
+            .UseContentRoot(AppContext.BaseDirectory)
             .ConfigureServices((context, services) =>
             {
                 // Register App first (singleton by default)
@@ -171,28 +174,28 @@ public class Program
         pluginManager.RegisterBuiltInAction(new DictionaryAction(browserService));
         pluginManager.RegisterBuiltInAction(new WordCountAction());
         pluginManager.RegisterBuiltInAction(new EmailAction());
-        pluginManager.RegisterBuiltInAction(new TextTransformAction(TransformKind.UpperCase));
-        pluginManager.RegisterBuiltInAction(new TextTransformAction(TransformKind.LowerCase));
-        pluginManager.RegisterBuiltInAction(new TextTransformAction(TransformKind.TitleCase));
-        pluginManager.RegisterBuiltInAction(new TextTransformAction(TransformKind.Camel));
-        pluginManager.RegisterBuiltInAction(new TextTransformAction(TransformKind.Pascal));
-        pluginManager.RegisterBuiltInAction(new TextTransformAction(TransformKind.Snake));
-        pluginManager.RegisterBuiltInAction(new TextTransformAction(TransformKind.Kebab));
+        pluginManager.RegisterBuiltInAction(new TextTransformAction(TextTransformAction.TransformKind.Uppercase));
+        pluginManager.RegisterBuiltInAction(new TextTransformAction(TextTransformAction.TransformKind.Lowercase));
+        pluginManager.RegisterBuiltInAction(new TextTransformAction(TextTransformAction.TransformKind.TitleCase));
+        pluginManager.RegisterBuiltInAction(new TextTransformAction(TextTransformAction.TransformKind.CamelCase));
+        pluginManager.RegisterBuiltInAction(new TextTransformAction(TextTransformAction.TransformKind.PascalCase));
+        pluginManager.RegisterBuiltInAction(new TextTransformAction(TextTransformAction.TransformKind.SnakeCase));
+        pluginManager.RegisterBuiltInAction(new TextTransformAction(TextTransformAction.TransformKind.KebabCase));
         pluginManager.RegisterBuiltInAction(new UrlEncodeAction());
         pluginManager.RegisterBuiltInAction(new UrlDecodeAction());
         pluginManager.RegisterBuiltInAction(new OpenUrlAction());
         pluginManager.RegisterBuiltInAction(new Base64EncodeAction());
         pluginManager.RegisterBuiltInAction(new Base64DecodeAction());
-        pluginManager.RegisterBuiltInAction(new JsonFormatAction(JsonFormatMode.Pretty));
+        pluginManager.RegisterBuiltInAction(new JsonFormatAction(JsonFormatMode.Prettify));
         pluginManager.RegisterBuiltInAction(new JsonFormatAction(JsonFormatMode.Minify));
-        pluginManager.RegisterBuiltInAction(new LineSortAction(LineSortMode.Ascending));
-        pluginManager.RegisterBuiltInAction(new LineSortAction(LineSortMode.Descending));
-        pluginManager.RegisterBuiltInAction(new LineSortAction(LineSortMode.Unique));
+        pluginManager.RegisterBuiltInAction(new LineSortAction(LineSortMode.SortAscending));
+        pluginManager.RegisterBuiltInAction(new LineSortAction(LineSortMode.SortDescending));
+        pluginManager.RegisterBuiltInAction(new LineSortAction(LineSortMode.RemoveDuplicates));
         pluginManager.RegisterBuiltInAction(new LineSortAction(LineSortMode.Reverse));
         pluginManager.RegisterBuiltInAction(new SmartExtractAction());
-        pluginManager.RegisterBuiltInAction(new HashAction(HashAlgorithmKind.Sha256));
-        pluginManager.RegisterBuiltInAction(new HashAction(HashAlgorithmKind.Md5));
-        pluginManager.RegisterBuiltInAction(new HashAction(HashAlgorithmKind.Sha1));
+        pluginManager.RegisterBuiltInAction(new HashAction(HashAlgorithmKind.SHA256));
+        pluginManager.RegisterBuiltInAction(new HashAction(HashAlgorithmKind.MD5));
+        pluginManager.RegisterBuiltInAction(new HashAction(HashAlgorithmKind.SHA1));
         pluginManager.RegisterBuiltInAction(new TimestampConvertAction());
         pluginManager.RegisterBuiltInAction(new HtmlStripAction());
         pluginManager.RegisterBuiltInAction(new SlugifyAction());
@@ -205,7 +208,7 @@ public class Program
         pluginManager.RegisterBuiltInAction(new AddLineNumbersAction());
         pluginManager.RegisterBuiltInAction(new RemoveBlankLinesAction());
         pluginManager.RegisterBuiltInAction(new WrapLinesAction(WrapMode.Unwrap));
-        pluginManager.RegisterBuiltInAction(new WrapLinesAction(WrapMode.Hard));
+        pluginManager.RegisterBuiltInAction(new WrapLinesAction(WrapMode.Wrap));
         pluginManager.RegisterBuiltInAction(new MarkdownTableAction());
         pluginManager.RegisterBuiltInAction(new QrCodeAction(browserService));
         pluginManager.RegisterBuiltInAction(new TranslateAction(browserService, config));

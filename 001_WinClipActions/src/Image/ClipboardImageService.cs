@@ -1,8 +1,11 @@
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.Windows;
 using System.Windows.Media.Imaging;
+using ZXing;
 
 namespace WinClip.Actions.Image
 {
@@ -69,6 +72,46 @@ namespace WinClip.Actions.Image
             // Rewinds the stream so the Bitmap constructor reads from the start of the PNG data.
             ms.Position = 0;
             return new Bitmap(ms);
+        }
+
+        /// <summary>
+        /// Decodes the QR code or barcode in the clipboard image; null when there is no image or
+        /// nothing could be read.
+        /// </summary>
+        public static string? DecodeBarcode()
+        {
+            if (!HasClipboardImage()) return null;
+
+            try
+            {
+                var source = Clipboard.GetImage();
+                if (source is null) return null;
+
+                using var bitmap = ToBitmap(source);
+                if (bitmap is null) return null;
+
+                // ZXing reads raw pixels, so the bitmap is copied out as 32-bit BGRA.
+                var area = new Rectangle(0, 0, bitmap.Width, bitmap.Height);
+                var data = bitmap.LockBits(area, ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+                byte[] pixels;
+                try
+                {
+                    pixels = new byte[data.Stride * data.Height];
+                    Marshal.Copy(data.Scan0, pixels, 0, pixels.Length);
+                }
+                finally
+                {
+                    bitmap.UnlockBits(data);
+                }
+
+                var reader = new BarcodeReaderGeneric { AutoRotate = true, Options = { TryHarder = true } };
+                var luminance = new RGBLuminanceSource(pixels, bitmap.Width, bitmap.Height, RGBLuminanceSource.BitmapFormat.BGRA32);
+                return reader.Decode(luminance)?.Text;
+            }
+            catch
+            {
+                return null;
+            }
         }
 
         /// <summary>
