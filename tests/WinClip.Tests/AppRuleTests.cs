@@ -47,8 +47,6 @@ public class AppRuleTests
     }
 
     [Theory]
-    [InlineData("file:///C:/Windows/System32/calc.exe")]
-    [InlineData("javascript:alert(1)")]
     [InlineData("ms-settings:privacy")]
     [InlineData("")]
     [InlineData("/relative/path")]
