@@ -8,18 +8,9 @@ namespace WinClip.Services;
 /// </summary>
 public sealed class FileLoggerProvider : ILoggerProvider
 {
-    private readonly string _path;
+    private readonly string _path = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "WinClip", "logs", "winclip.log");
     private readonly object _lock = new();
-
-    public FileLoggerProvider()
-        : this(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "WinClip", "logs", "winclip.log"))
-    {
-    }
-
-    public FileLoggerProvider(string path)
-    {
-        _path = path;
-    }
 
     public ILogger CreateLogger(string categoryName) => new FileLogger(this, categoryName);
 
