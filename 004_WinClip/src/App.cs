@@ -168,15 +168,15 @@ public sealed class App : Application
     }
 
     /// <summary>
-    /// Sends Ctrl+C to the foreground window and returns the text it put on the clipboard, or null
-    /// when nothing was copied (a double-click on something that is not text).
+    /// Sends Ctrl+C (or Ctrl+X) to the foreground window and returns the text it put on the
+    /// clipboard, or null when nothing was copied (a double-click on something that is not text).
     /// </summary>
-    private async Task<string?> CopySelectionAsync()
+    private async Task<string?> CopySelectionAsync(char key = 'C')
     {
         var before = NativeMethods.GetClipboardSequenceNumber();
         // The hook sees the release before the target app does; let it finish selecting first.
         await Task.Delay(80);
-        NativeMethods.SendCtrlChord('C');
+        NativeMethods.SendCtrlChord(key);
         for (var i = 0; i < 20; i++)
         {
             await Task.Delay(25);
@@ -236,8 +236,8 @@ public sealed class App : Application
             ActionInvocationCounts = _settings.GetActionInvocationCounts(),
             ClipboardHistorySource = _history
         };
-        popup.CopyRequested += () => _ = CopyFromPopupAsync();
-        popup.CutRequested += () => NativeMethods.SendCtrlChord('X');
+        popup.CopyRequested += () => _ = CopyFromPopupAsync('C');
+        popup.CutRequested += () => _ = CopyFromPopupAsync('X');
         popup.PasteRequested += () => NativeMethods.SendCtrlChord('V');
         popup.ActionRequested += action => _ = RunActionAsync(popup, action);
         popup.PinToggleRequested += name =>
@@ -250,9 +250,10 @@ public sealed class App : Application
         return popup;
     }
 
-    private async Task CopyFromPopupAsync()
+    /// <summary>Copy or Cut from the popup: the text taken becomes what the actions work on.</summary>
+    private async Task CopyFromPopupAsync(char key)
     {
-        var text = await CopySelectionAsync();
+        var text = await CopySelectionAsync(key);
         if (!string.IsNullOrWhiteSpace(text)) _selectedText = text;
     }
 
