@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Media;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Threading;
@@ -71,6 +72,7 @@ public sealed class App : Application
         // A tray app: closing the popup or the settings window must not end it.
         ShutdownMode = ShutdownMode.OnExplicitShutdown;
         ApplyWpfUiTheme();
+        FillEnabledActionsFromProfile();
 
         _tray = new TrayIcon(_monitor, _updateService, _settings, _licenseManager,
             _loggerFactory.CreateLogger<TrayIcon>(), _registry, _snippets);
@@ -170,17 +172,23 @@ public sealed class App : Application
     /// <summary>
     /// Sends Ctrl+C (or Ctrl+X) to the foreground window and returns the text it put on the
     /// clipboard, or null when nothing was copied (a double-click on something that is not text).
+    /// Copied text goes into the clipboard history, with a sound when Sound is on.
     /// </summary>
-    private async Task<string?> CopySelectionAsync(char key = 'C')
+    private async Task<string?> CopySelectionAsync(char key = 'C', bool settle = true)
     {
         var before = NativeMethods.GetClipboardSequenceNumber();
         // The hook sees the release before the target app does; let it finish selecting first.
-        await Task.Delay(80);
+        if (settle) await Task.Delay(80);
         NativeMethods.SendCtrlChord(key);
         for (var i = 0; i < 20; i++)
         {
             await Task.Delay(25);
-            if (NativeMethods.GetClipboardSequenceNumber() != before) return ReadClipboardText();
+            if (NativeMethods.GetClipboardSequenceNumber() == before) continue;
+            var text = ReadClipboardText();
+            if (string.IsNullOrWhiteSpace(text)) return text;
+            _history.Add(text);
+            if (_settings.SoundEnabled) SystemSounds.Asterisk.Play();
+            return text;
         }
         return null;
     }
@@ -218,11 +226,24 @@ public sealed class App : Application
         }
     }
 
-    /// <summary>The registered actions the settings enable; with no list saved yet, all of them.</summary>
+    /// <summary>
+    /// With no list saved yet, the active profile's actions are saved as the list, as the Settings
+    /// window's profile picker does (All means every registered action).
+    /// </summary>
+    private void FillEnabledActionsFromProfile()
+    {
+        if (_settings.EnabledActions.Count > 0) return;
+        var profile = _settings.ActiveProfile;
+        _settings.EnabledActions = profile == ActionProfile.All
+            ? _registry.GetAllActions().Select(a => a.Name).ToList()
+            : ActionProfilePresets.GetPresetActions(profile).ToList();
+    }
+
+    /// <summary>The registered actions the settings enable.</summary>
     private IReadOnlyCollection<IAction> EnabledActions()
     {
         var enabled = _settings.EnabledActions;
-        return _registry.GetAllActions().Where(a => enabled.Count == 0 || enabled.Contains(a.Name)).ToList();
+        return _registry.GetAllActions().Where(a => enabled.Contains(a.Name)).ToList();
     }
 
     // ─── Popup ─────────────────────────────────────────────
@@ -253,7 +274,8 @@ public sealed class App : Application
     /// <summary>Copy or Cut from the popup: the text taken becomes what the actions work on.</summary>
     private async Task CopyFromPopupAsync(char key)
     {
-        var text = await CopySelectionAsync(key);
+        // Sent at once: the popup reads the clipboard 80 ms after asking, to pick its actions.
+        var text = await CopySelectionAsync(key, settle: false);
         if (!string.IsNullOrWhiteSpace(text)) _selectedText = text;
     }
 

@@ -397,6 +397,8 @@ public partial class PopupWindow : Window
 
             ActionPanel.Children.Clear();
 
+            StatusIcon.Visibility = Visibility.Visible;
+            StatusText.Visibility = Visibility.Visible;
             StatusIcon.Text = success ? "✓" : "✗";
             StatusIcon.Foreground = success ? _successBrush : _failureBrush;
             StatusText.Text = message;

@@ -57,15 +57,18 @@ public sealed class TrayIcon : IDisposable
             else if (_licenseManager.IsTrialActive)
                 tooltip += $" — Trial: {_licenseManager.TrialDaysRemaining} days left";
         }
+        // A pause saved in settings outlasts a restart; the app then does not start the monitor.
+        var paused = _settings?.Paused == true;
+        if (paused) tooltip = $"WinClip v{AppInfo.DisplayVersion} — Paused";
 
         _notifyIcon = new NotifyIcon
         {
             Text = tooltip,
             Visible = true,
-            Icon = _enabledIcon ?? System.Drawing.SystemIcons.Application,
+            Icon = (paused ? _disabledIcon : _enabledIcon) ?? System.Drawing.SystemIcons.Application,
         };
 
-        _pauseItem = new ToolStripMenuItem("Pause", null, OnPauseClick);
+        _pauseItem = new ToolStripMenuItem(paused ? "Resume" : "Pause", null, OnPauseClick);
         _updateItem = new ToolStripMenuItem("Check for Updates...", null, OnCheckForUpdatesClick);
 
         var contextMenu = new ContextMenuStrip();
@@ -403,6 +406,7 @@ public sealed class TrayIcon : IDisposable
             _notifyIcon.Text = $"WinClip v{AppInfo.DisplayVersion}";
             _notifyIcon.Icon = _enabledIcon ?? System.Drawing.SystemIcons.Application;
         }
+        if (_settings != null) _settings.Paused = !_selectionMonitor.IsRunning;
     }
 
     private static void OnExitClick(object? sender, EventArgs e)
