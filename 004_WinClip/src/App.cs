@@ -228,15 +228,12 @@ public sealed class App : Application
 
     /// <summary>
     /// With no list saved yet, the active profile's actions are saved as the list, as the Settings
-    /// window's profile picker does (All means every registered action).
+    /// window's profile picker does.
     /// </summary>
     private void FillEnabledActionsFromProfile()
     {
-        if (_settings.EnabledActions.Count > 0) return;
-        var profile = _settings.ActiveProfile;
-        _settings.EnabledActions = profile == ActionProfile.All
-            ? _registry.GetAllActions().Select(a => a.Name).ToList()
-            : ActionProfilePresets.GetPresetActions(profile).ToList();
+        if (_settings.EnabledActions.Count == 0)
+            _settings.EnabledActions = ActionProfilePresets.EnabledActionsFor(_settings.ActiveProfile, _registry);
     }
 
     /// <summary>The registered actions the settings enable.</summary>

@@ -1,3 +1,5 @@
+using WinClip.Core.Services;
+
 namespace WinClip.Services;
 
 /// <summary>
@@ -37,4 +39,10 @@ public static class ActionProfilePresets
         // Custom is the user's own selection; it has no preset.
         _ => Array.Empty<string>(),
     };
+
+    /// <summary>The list a profile saves as EnabledActions: "All" includes every registered action.</summary>
+    public static List<string> EnabledActionsFor(ActionProfile profile, IActionRegistry? registry)
+        => profile == ActionProfile.All && registry is not null
+            ? registry.GetAllActions().Select(a => a.Name).ToList()
+            : GetPresetActions(profile).ToList();
 }

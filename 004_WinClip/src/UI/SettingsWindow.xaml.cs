@@ -326,11 +326,7 @@ public partial class SettingsWindow : Wpf.Ui.Controls.FluentWindow
         // with a preset.
         if (profile != ActionProfile.Custom)
         {
-            // "All" includes every registered action
-            var presetActions = profile == ActionProfile.All && _actionRegistry is not null
-                ? _actionRegistry.GetAllActions().Select(a => a.Name).ToList()
-                : ActionProfilePresets.GetPresetActions(profile).ToList();
-            _settings.EnabledActions = presetActions;
+            _settings.EnabledActions = ActionProfilePresets.EnabledActionsFor(profile, _actionRegistry);
             // Raised so any Changed events raised while the checkbox panel is rebuilt cannot write
             // EnabledActions back or flip the profile to Custom.
             _loading = true;
