@@ -78,14 +78,16 @@ public class CsvJsonConvertAction : IAction, IContextualAction
         // Handle duplicate headers by appending suffix
         var seen = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
         // Header matching ignores case, and later duplicates get a counter suffix:
-        // "id,Name,name,NAME" becomes id, Name, name_2, NAME_3.
+        // "id,Name,name,NAME" becomes id, Name, name_2, NAME_3. A suffix that another header
+        // already holds is skipped: "a,a,a_2" becomes a, a_3, a_2.
         for (int i = 0; i < headers.Length; i++)
         {
             var h = headers[i];
             if (seen.TryGetValue(h, out var count))
             {
-                seen[h] = count + 1;
-                headers[i] = $"{h}_{count + 1}";
+                do count++; while (headers.Contains($"{h}_{count}", StringComparer.OrdinalIgnoreCase));
+                seen[h] = count;
+                headers[i] = $"{h}_{count}";
             }
             else
             {

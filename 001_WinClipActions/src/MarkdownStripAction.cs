@@ -36,14 +36,17 @@ public class MarkdownStripAction : IAction, IContextualAction
 
             // Order matters: code and links go before emphasis, so underscores or asterisks inside
             // URLs and code spans are unwrapped with their container rather than treated as
-            // emphasis.
+            // emphasis. Code contents are set aside behind a marker and put back after the other
+            // markers are stripped, so they stay as written.
             string result = selectedText;
+            var code = new List<string>();
+            string SetAside(Match m) { code.Add(m.Groups[1].Value); return $"\u0001{code.Count - 1}\u0001"; }
 
             // Remove fenced code blocks (preserve contents)
-            result = Regex.Replace(result, @"```[\w]*\r?\n([\s\S]*?)```", "$1");
+            result = Regex.Replace(result, @"```[\w]*\r?\n([\s\S]*?)```", SetAside);
 
             // Remove inline code backticks
-            result = Regex.Replace(result, @"`([^`]+)`", "$1");
+            result = Regex.Replace(result, @"`([^`]+)`", SetAside);
 
             // Remove images: ![alt](url)
             result = Regex.Replace(result, @"!\[([^\]]*)\]\([^)]+\)", "$1");
@@ -72,9 +75,8 @@ public class MarkdownStripAction : IAction, IContextualAction
 
             // Remove italic: *text* or _text_
             result = Regex.Replace(result, @"\*(.+?)\*", "$1", RegexOptions.Singleline);
-            // This also unwraps underscores inside plain words, so "snake_case_name" becomes
-            // "snakecasename".
-            result = Regex.Replace(result, @"_(.+?)_", "$1", RegexOptions.Singleline);
+            // Underscores inside a word are not emphasis, so "snake_case_name" stays as it is.
+            result = Regex.Replace(result, @"(?<!\w)_(.+?)_(?!\w)", "$1", RegexOptions.Singleline);
 
             // Remove strikethrough: ~~text~~
             result = Regex.Replace(result, @"~~(.+?)~~", "$1", RegexOptions.Singleline);
@@ -93,6 +95,9 @@ public class MarkdownStripAction : IAction, IContextualAction
 
             // Remove HTML tags
             result = Regex.Replace(result, @"<[^>]+>", "");
+
+            // Put the code contents back
+            result = Regex.Replace(result, @"\u0001(\d+)\u0001", m => code[int.Parse(m.Groups[1].Value)]);
 
             // Collapse blank lines
             result = Regex.Replace(result, @"(\r?\n){3,}", "\n\n");

@@ -42,8 +42,8 @@ public class MarkdownTableAction : IAction, IContextualAction
             // Detect delimiter from first line
             char delimiter = lines[0].Contains('\t') ? '\t' : ',';
 
-            // Parse all rows
-            string[][] rows = lines.Select(l => ParseRow(l, delimiter)).ToArray();
+            // Parse all rows; a bar inside a cell is escaped so it is not read as a column separator
+            string[][] rows = lines.Select(l => ParseRow(l, delimiter).Select(f => f.Replace("|", @"\|")).ToArray()).ToArray();
 
             // Determine max column count
             int colCount = rows.Max(r => r.Length);

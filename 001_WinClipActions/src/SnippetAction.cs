@@ -27,7 +27,8 @@ public class SnippetAction : IAction
 
         // Adding a name that already exists replaces the older snippet, so two long texts that
         // share their first 27 characters overwrite each other.
-        _store.Add(name, selectedText);
+        if (!_store.Add(name, selectedText))
+            return Task.FromResult(ActionResult.FailureResult("Snippet could not be written to the snippets file"));
         return Task.FromResult(ActionResult.SuccessResult($"Snippet saved ({_store.Count} total)"));
     }
 }

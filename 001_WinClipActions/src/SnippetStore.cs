@@ -13,6 +13,8 @@ public class SnippetStore
     /// </summary>
     private readonly List<Snippet> _snippets = new();
     private readonly object _lock = new();
+    /// <summary>True while the file exists but could not be read; Save leaves it untouched then.</summary>
+    private bool _loadFailed;
 
     public SnippetStore(string filePath)
     {
@@ -22,17 +24,21 @@ public class SnippetStore
 
     public int Count { get { lock (_lock) return _snippets.Count; } }
 
-    public void Add(string name, string text)
+    /// <summary>Returns false when the snippet could not be written to the file.</summary>
+    public bool Add(string name, string text)
     {
         lock (_lock)
         {
+            // A file that could not be read at start-up (locked, or holding a bad entry) is read
+            // again before it is written, so its snippets are not overwritten.
+            if (_loadFailed) Load();
             // Removing by name before inserting keeps names unique and moves a re-saved snippet to
             // the front.
             _snippets.RemoveAll(s => s.Name == name);
             _snippets.Insert(0, new Snippet(name, text, DateTime.UtcNow));
             // Save runs inside the lock, so the file write never sees the list being changed
             // mid-serialize.
-            Save();
+            return Save();
         }
     }
 
@@ -62,33 +68,35 @@ public class SnippetStore
     {
         try
         {
+            _loadFailed = false;
             if (!File.Exists(_filePath)) return;
             var json = File.ReadAllText(_filePath);
-            // A missing, empty or corrupt file leaves the store empty. The next Save then
-            // overwrites that file.
+            // A missing or empty file leaves the store empty. A file that can't be read or
+            // parsed leaves it empty too, but is kept: Save does not overwrite it.
             var list = JsonSerializer.Deserialize<List<Snippet>>(json);
             if (list != null) _snippets.AddRange(list);
         }
         catch (Exception)
         {
-            // Start fresh on error
+            _loadFailed = true;
         }
     }
 
-    private void Save()
+    private bool Save()
     {
+        if (_loadFailed) return false;
         try
         {
             var dir = Path.GetDirectoryName(_filePath);
             if (dir != null) Directory.CreateDirectory(dir);
             var json = JsonSerializer.Serialize(_snippets, new JsonSerializerOptions { WriteIndented = true });
-            // Write failures are swallowed, so the in-memory list can differ from the file without
-            // any signal to the caller.
+            // A write failure is reported to the caller; the in-memory list keeps the change.
             File.WriteAllText(_filePath, json);
+            return true;
         }
         catch (Exception)
         {
-            // Silently fail
+            return false;
         }
     }
 }

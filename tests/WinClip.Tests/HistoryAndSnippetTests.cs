@@ -55,6 +55,23 @@ public class HistoryAndSnippetTests
     }
 
     [Fact]
+    public async Task Save_snippet_keeps_a_snippets_file_that_could_not_be_read_until_it_can()
+    {
+        var path = Path.Combine(TestEnvironment.NewTempDir(), "snippets.json");
+        var good = "[{\"Name\":\"old\",\"Text\":\"kept\",\"CreatedAt\":\"2026-01-01T00:00:00Z\"}]";
+        File.WriteAllText(path, good[..^1] + ",{\"Name\":5}]");
+        var store = new SnippetStore(path);
+
+        var result = await new SnippetAction(store).ExecuteAsync("new text");
+
+        Assert.False(result.Success);
+        Assert.EndsWith("{\"Name\":5}]", File.ReadAllText(path));
+        File.WriteAllText(path, good);
+        Assert.True(store.Add("newer", "x"));
+        Assert.Equal(new[] { "newer", "new text", "old" }, new SnippetStore(path).GetAll().Select(s => s.Name));
+    }
+
+    [Fact]
     public void Snippet_store_replaces_a_name_moves_it_to_the_front_and_removes()
     {
         var path = Path.Combine(TestEnvironment.NewTempDir(), "sub", "snippets.json");

@@ -114,6 +114,11 @@ namespace WinClip.Actions.AI
                 // pasted text.
                 return result.Trim();
             }
+            catch (TaskCanceledException) when (!cancellationToken.IsCancellationRequested)
+            {
+                // HttpClient.Timeout fired, not the caller's token: report a timeout, not "Cancelled".
+                throw new InvalidOperationException($"Claude API request timed out after {_httpClient.Timeout.TotalSeconds:0}s.");
+            }
             catch (HttpRequestException httpEx)
             {
                 throw new InvalidOperationException("Failed to connect to Claude API. Please check your internet connection.", httpEx);

@@ -80,6 +80,10 @@ namespace WinClip.Actions.AI
 
                 return result.Trim();
             }
+            catch (TaskCanceledException) when (!cancellationToken.IsCancellationRequested)
+            {
+                throw new InvalidOperationException($"OpenAI API request timed out after {_httpClient.Timeout.TotalSeconds:0}s.");
+            }
             catch (HttpRequestException httpEx)
             {
                 throw new InvalidOperationException("Failed to connect to OpenAI API. Please check your internet connection.", httpEx);
