@@ -53,9 +53,11 @@ public class ExtensionSettings
     /// <summary>Gets a typed setting value with a default fallback.</summary>
     public T GetOrDefault<T>(string key, T defaultValue)
     {
-        // For value types Get returns default(T), not null, so the fallback only applies to
-        // reference and nullable types; a missing int key yields 0, not defaultValue.
-        return Get<T>(key) ?? defaultValue;
+        // Get returns default(T) for a missing or unconvertible key, which for a value type is
+        // not null; so both cases are checked here and give defaultValue for every type.
+        if (!_settings.TryGetValue(key, out var value) || value is null) return defaultValue;
+        try { return value is T typedValue ? typedValue : (T)Convert.ChangeType(value, typeof(T)); }
+        catch { return defaultValue; }
     }
 
     /// <summary>Sets a setting value.</summary>

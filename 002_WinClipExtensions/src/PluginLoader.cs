@@ -87,10 +87,11 @@ public class PluginLoader
                 manifest, null!, Array.Empty<IAction>(), extensionDirectory, null, true, error);
         }
 
+        AssemblyLoadContext? loadContext = null;
         try
         {
             // Create collectible ALC for hot-reload support
-            var loadContext = new AssemblyLoadContext(manifest.Id, isCollectible: true);
+            loadContext = new AssemblyLoadContext(manifest.Id, isCollectible: true);
             // Uses the full path because LoadFromAssemblyPath rejects relative paths.
             var assembly = loadContext.LoadFromAssemblyPath(Path.GetFullPath(entryPath));
 
@@ -151,8 +152,9 @@ public class PluginLoader
         catch (Exception ex)
         {
             _logger.LogError(ex, "Failed to load extension {Id}", manifest.Id);
-            // The load context created in the try is not passed on here, so nothing attached to
-            // the result unloads it.
+            // The load context created in the try is unloaded here, so the failed assembly and its
+            // file are released.
+            loadContext?.Unload();
             return new LoadedExtension(
                 manifest, null!, Array.Empty<IAction>(), extensionDirectory, null, true, ex.Message);
         }

@@ -86,6 +86,16 @@ public class ExtensionTests
     }
 
     [Fact]
+    public void Extension_setting_falls_back_for_a_missing_or_unconvertible_int()
+    {
+        var settings = new ExtensionSettings(new() { ["count"] = "abc", ["limit"] = "42" });
+
+        Assert.Equal(7, settings.GetOrDefault("missing", 7));
+        Assert.Equal(7, settings.GetOrDefault("count", 7));
+        Assert.Equal(42, settings.GetOrDefault("limit", 7));
+    }
+
+    [Fact]
     public void Registry_keeps_registration_order_and_refuses_a_second_action_of_the_same_name()
     {
         var registry = new ActionRegistry();
