@@ -24,14 +24,16 @@ namespace WinClip
 						var files = (string[])data.GetData(DataFormats.FileDrop);
 						if (files.Length > 0)
 						{
+							// Only Move is a cut; any other effect, a missing one or plain Copy
+							// included, is a copy, so the verb line is always printed.
 							DragDropEffects dropEffect = GetPreferredDropEffect(data);
-							if (dropEffect == (DragDropEffects.Copy | DragDropEffects.Link))
-							{
-								Console.WriteLine("copy");
-							}
-							else if (dropEffect == DragDropEffects.Move)
+							if (dropEffect == DragDropEffects.Move)
 							{
 								Console.WriteLine("cut");
+							}
+							else
+							{
+								Console.WriteLine("copy");
 							}
 							// The folder is taken from the first file only, so all files are
 							// assumed to share one directory.

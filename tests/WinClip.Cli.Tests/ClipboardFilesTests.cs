@@ -56,6 +56,22 @@ namespace WinClip.Cli.Tests
                 read.Output.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries));
         }
 
+        [Fact]
+        public void Files_put_on_the_clipboard_without_a_drop_effect_are_printed_as_a_copy()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "winclip-cli");
+            var thread = new Thread(() => System.Windows.Forms.Clipboard.SetDataObject(
+                new System.Windows.Forms.DataObject(System.Windows.Forms.DataFormats.FileDrop, new[] { Path.Combine(folder, "a.txt") }), true));
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            thread.Join();
+
+            var read = RunMain(new string[0]);
+
+            Assert.Equal(new[] { "copy", folder, "a.txt" },
+                read.Output.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries));
+        }
+
         [Theory]
         [InlineData("")]
         [InlineData("-i")]

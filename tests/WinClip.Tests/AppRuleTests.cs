@@ -68,6 +68,13 @@ public class AppRuleTests
         Assert.Equal("https://example.com/a%20b", TestEnvironment.NextOpened(before));
     }
 
+    [Fact]
+    public void Named_popup_themes_get_their_own_palette()
+    {
+        Assert.Same(PopupTheme.Nord, PopupTheme.GetColors(PopupThemeKind.Nord));
+        Assert.Same(PopupTheme.Midnight, PopupTheme.GetColors(PopupThemeKind.Dark));
+    }
+
     [Theory]
     [InlineData("Win+Alt+V", 0x9u, (uint)'V')]
     [InlineData("ctrl + shift + space", 0x6u, 0x20u)]

@@ -134,11 +134,11 @@ public class AppSettings : INotifyPropertyChanged
             ActionSettings = new ActionSettings()
         };
         
-        // Clone actions
+        // Clone actions: a fresh ActionSettings starts with the default actions, which are
+        // cleared first so the clone holds exactly the copied ones.
+        clone.ActionSettings.Actions.Clear();
         foreach (var action in ActionSettings.Actions)
         {
-            // The collection that receives these copies is the one a fresh ActionSettings builds
-            // in its constructor.
             clone.ActionSettings.Actions.Add(new ActionItem
             {
                 Name = action.Name,

@@ -146,8 +146,8 @@ public sealed class SelectionMonitorService : ISelectionMonitorService, IDisposa
         {
             lock (_lockObject)
             {
-                // The lock covers only the state check; the reinstall below runs without it, so a
-                // concurrent Stop can land between this check and the queued reinstall.
+                // The queued reinstall below checks the state again under the lock, so a Stop or
+                // Dispose that lands in between leaves the hook uninstalled.
                 if (!_isRunning || _disposed) return;
             }
 
@@ -179,7 +179,10 @@ public sealed class SelectionMonitorService : ISelectionMonitorService, IDisposa
                     {
                         try
                         {
-                            _hookManager.Reinstall();
+                            lock (_lockObject)
+                            {
+                                if (_isRunning && !_disposed) _hookManager.Reinstall();
+                            }
                         }
                         catch (Exception ex)
                         {

@@ -59,9 +59,11 @@ public partial class AIPreviewWindow : Window
         return app.Dispatcher.Invoke(() =>
         {
             // A popup still fading out is never reused: a new window is built instead, and the old
-            // one clears _current only if it still points to itself.
+            // one clears _current only if it still points to itself. A reused one takes the theme
+            // again, which also clears an earlier error's colours.
             if (_current is { } existing && !existing._closing)
             {
+                existing.ApplyTheme(theme);
                 _current.SetProcessing(actionName);
                 return _current;
             }
@@ -82,6 +84,8 @@ public partial class AIPreviewWindow : Window
             StatusGlyph.Text = SpinnerGlyph;
             TitleText.Text = actionName + "…";
             StatusText.Text = "Working with your AI provider";
+            // A reused window hides the previous result's Copy button while this action runs.
+            if (CopyResultButton != null) CopyResultButton.Visibility = Visibility.Collapsed;
             // The second argument makes the storyboard controllable, which Stop(this) in the other
             // states needs.
             _spinStoryboard.Begin(this, true);
@@ -160,6 +164,7 @@ public partial class AIPreviewWindow : Window
             {
                 CopyResultButton.IsEnabled = true;
                 CopyResultButton.Content = "Copy";
+                CopyResultButton.Visibility = Visibility.Visible;
             }
             // A manual-copy result stays open until the user copies, so any pending auto-close is
             // cancelled.
@@ -175,7 +180,7 @@ public partial class AIPreviewWindow : Window
             GlyphSpin.Angle = 0;
             StatusGlyph.Text = ErrorGlyph;
             // The error state overwrites the themed accent on this window's brushes; a reused
-            // window keeps the red colour in later states.
+            // window gets the theme back in ShowProcessing.
             GlyphBrush.Color = (Color)ColorConverter.ConvertFromString("#F87171");
             IconBg.Background = new SolidColorBrush(Color.FromArgb(0x1C, 0xF8, 0x71, 0x71));
             TitleText.Text = actionName + " failed";
@@ -248,17 +253,23 @@ public partial class AIPreviewWindow : Window
         var p = System.Windows.Forms.Cursor.Position;
         // Uses the monitor under the cursor, so multi-monitor setups clamp against the correct
         // working area.
-        var screen = System.Windows.Forms.Screen.FromPoint(p).WorkingArea;
+        var area = System.Windows.Forms.Screen.FromPoint(p).WorkingArea;
+        // The cursor and work area are device pixels and Left/Top are WPF units, so both are
+        // scaled by that monitor's DPI (144 DPI gives 96/144).
+        double scale = 1;
+        var hMonitor = Native.NativeMethods.MonitorFromPoint(new Native.NativeMethods.POINT { X = p.X, Y = p.Y }, Native.NativeMethods.MONITOR_DEFAULTTONEAREST);
+        if (hMonitor != nint.Zero && Native.NativeMethods.GetDpiForMonitor(hMonitor, 0, out uint dpiX, out _) == 0) scale = 96.0 / dpiX;
+        var screen = new Rect(area.X * scale, area.Y * scale, area.Width * scale, area.Height * scale);
         const double width = 320;
         // Centres the 320-wide popup on the cursor, e.g. cursor at x=1000 gives Left=840, then
         // clamped 12px inside the work area.
-        double x = p.X - width / 2.0;
-        double y = p.Y + 110;
+        double x = p.X * scale - width / 2.0;
+        double y = p.Y * scale + 110;
         if (x < screen.Left + 12) x = screen.Left + 12;
         if (x + width > screen.Right - 12) x = screen.Right - width - 12;
         // No room below the cursor: flip above it. 70 is the assumed popup height and 24 leaves a
         // gap above the pointer.
-        if (y + 70 > screen.Bottom - 12) y = p.Y - 70 - 24;
+        if (y + 70 > screen.Bottom - 12) y = p.Y * scale - 70 - 24;
         if (y < screen.Top + 12) y = screen.Top + 12;
         Width = width;
         Left = x;

@@ -246,21 +246,20 @@ public static class PopupTheme
         if (kind == PopupThemeKind.System)
             kind = ThemeDetector.GetSystemDefault();
 
-        // Every kind except Light resolves to the Midnight palette, including unknown enum values
-        // through the discard arm. So the other named palettes are never returned from here, and
-        // callers only ever get Light or Midnight.
+        // Each named kind gets its own palette; Dark and unknown enum values, through the discard
+        // arm, get Midnight.
         return kind switch
         {
             PopupThemeKind.Light => Light,
             PopupThemeKind.Dark => Midnight,
             PopupThemeKind.Midnight => Midnight,
-            PopupThemeKind.Charcoal => Midnight,
-            PopupThemeKind.Slate => Midnight,
-            PopupThemeKind.Onyx => Midnight,
-            PopupThemeKind.Ocean => Midnight,
-            PopupThemeKind.Forest => Midnight,
-            PopupThemeKind.Nord => Midnight,
-            PopupThemeKind.Monokai => Midnight,
+            PopupThemeKind.Charcoal => Charcoal,
+            PopupThemeKind.Slate => Slate,
+            PopupThemeKind.Onyx => Onyx,
+            PopupThemeKind.Ocean => Ocean,
+            PopupThemeKind.Forest => Forest,
+            PopupThemeKind.Nord => Nord,
+            PopupThemeKind.Monokai => Monokai,
             _ => Midnight,
         };
     }

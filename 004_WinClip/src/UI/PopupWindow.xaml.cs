@@ -890,13 +890,16 @@ public partial class PopupWindow : Window
                     {
                         // Enter with nothing selected runs the first visible match. This path
                         // raises the action directly, without the "Processing…" state or the
-                        // watchdog.
+                        // watchdog; like a pinned action it is marked as processing before the
+                        // flyout closes, so closing does not start the close timer.
                         if (flyoutSelectedIndex < 0 && visible.Count > 0) flyoutSelectedIndex = flyoutButtons.IndexOf(visible[0]);
                         if (flyoutSelectedIndex >= 0 && flyoutSelectedIndex < flyoutButtons.Count)
                         {
                             if (flyoutButtons[flyoutSelectedIndex].Tag is IAction action)
                             {
                                 flyoutDismissTimer?.Stop();
+                                _actionProcessing = true;
+                                _dismissTimer.Stop();
                                 popup.IsOpen = false;
                                 ActionRequested?.Invoke(action);
                                 keyArgs.Handled = true;
@@ -943,6 +946,8 @@ public partial class PopupWindow : Window
                     if (flyoutButtons[flyoutSelectedIndex].Tag is IAction action)
                     {
                         flyoutDismissTimer?.Stop();
+                        _actionProcessing = true;
+                        _dismissTimer.Stop();
                         popup.IsOpen = false;
                         ActionRequested?.Invoke(action);
                         keyArgs.Handled = true;
@@ -995,6 +1000,9 @@ public partial class PopupWindow : Window
 
         btn.MouseEnter += (_, _) =>
         {
+            // The search filter and keyboard selection replace the background, so the hover
+            // brush is put back before it is animated.
+            btn.Background = bgBrush;
             bgBrush.BeginAnimation(SolidColorBrush.ColorProperty,
                 new ColorAnimation(hoverColor, FlyoutHoverDuration)
                 {
@@ -1097,10 +1105,11 @@ public partial class PopupWindow : Window
             {
                 parentDismissTimer?.Stop();
                 parentPopup.IsOpen = false;
-                // Clipboard access can throw when another process holds it. The failure is
-                // swallowed and the success message is still shown.
-                try { System.Windows.Clipboard.SetText(entry.Text); } catch { }
-                ShowActionResult(true, "Copied from history");
+                // Clipboard access can throw when another process holds it; that failure is
+                // shown instead of the success message.
+                bool copied = true;
+                try { System.Windows.Clipboard.SetText(entry.Text); } catch { copied = false; }
+                ShowActionResult(copied, copied ? "Copied from history" : "Clipboard is busy — try again");
             };
 
             flyoutPanel.Children.Add(entryBtn);

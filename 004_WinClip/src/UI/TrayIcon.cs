@@ -21,6 +21,8 @@ public sealed class TrayIcon : IDisposable
     private readonly ToolStripMenuItem _themeMenu;
     private readonly System.Drawing.Icon _enabledIcon;
     private readonly System.Drawing.Icon _disabledIcon;
+    /// <summary>The tooltip while running, with the licence or trial suffix.</summary>
+    private readonly string _tooltip;
     private bool _disposed;
     private SettingsWindow? _settingsWindow;
     private bool _checkingForUpdate;
@@ -57,6 +59,7 @@ public sealed class TrayIcon : IDisposable
             else if (_licenseManager.IsTrialActive)
                 tooltip += $" — Trial: {_licenseManager.TrialDaysRemaining} days left";
         }
+        _tooltip = tooltip;
         // A pause saved in settings outlasts a restart; the app then does not start the monitor.
         var paused = _settings?.Paused == true;
         if (paused) tooltip = $"WinClip v{AppInfo.DisplayVersion} — Paused";
@@ -99,6 +102,9 @@ public sealed class TrayIcon : IDisposable
         // The submenu is rebuilt every time it opens, so snippets added since the last opening
         // appear without a restart.
         snippetMenu.DropDownOpening += (_, _) => RebuildSnippetMenu(snippetMenu);
+        // Built once now too: an item without drop-down items never opens, so the event above
+        // would never fire.
+        RebuildSnippetMenu(snippetMenu);
         contextMenu.Items.Add(snippetMenu);
 
         // Image menu — clipboard image save + QR/barcode decode
@@ -220,6 +226,8 @@ public sealed class TrayIcon : IDisposable
             return;
 
         _checkingForUpdate = true;
+        // Cleared so the text set in finally follows what this check finds.
+        _pendingUpdate = null;
         _updateItem.Text = "Checking...";
         _updateItem.Enabled = false;
 
@@ -242,10 +250,10 @@ public sealed class TrayIcon : IDisposable
         }
         finally
         {
-            // Always restores the idle menu state, whether the check found an update, found none
-            // or failed.
+            // Always re-enables the item. Its text matches its click handler: the update found
+            // here, else the idle "Check for Updates...".
             _checkingForUpdate = false;
-            _updateItem.Text = "Check for Updates...";
+            _updateItem.Text = _pendingUpdate != null ? $"Update to v{_pendingUpdate.Version}..." : "Check for Updates...";
             _updateItem.Enabled = true;
         }
     }
@@ -403,7 +411,7 @@ public sealed class TrayIcon : IDisposable
         {
             _selectionMonitor.Start();
             _pauseItem.Text = "Pause";
-            _notifyIcon.Text = $"WinClip v{AppInfo.DisplayVersion}";
+            _notifyIcon.Text = _tooltip;
             _notifyIcon.Icon = _enabledIcon ?? System.Drawing.SystemIcons.Application;
         }
         if (_settings != null) _settings.Paused = !_selectionMonitor.IsRunning;
@@ -571,8 +579,12 @@ public sealed class TrayIcon : IDisposable
         // Safe to call more than once. Only the first call hides and disposes the icon.
         if (_disposed) return;
         _disposed = true;
-        // The icon is hidden before disposal, so it leaves the notification area at once.
+        // The icon is hidden before disposal, so it leaves the notification area at once. The
+        // menu and the generated icons are released with it.
         _notifyIcon.Visible = false;
+        _notifyIcon.ContextMenuStrip?.Dispose();
         _notifyIcon.Dispose();
+        _enabledIcon?.Dispose();
+        _disabledIcon?.Dispose();
     }
 }
