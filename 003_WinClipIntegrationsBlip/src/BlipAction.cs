@@ -126,6 +126,11 @@ public class BlipAction : IAction
                     return ActionResult.SuccessResult("Note sent to Blip");
                 }
             }
+            else
+            {
+                // The launch failed, or its pipe never came up: the note was not sent.
+                return ActionResult.FailureResult("Could not open Blip — the note was not sent");
+            }
 
             // IPC still unavailable — text is on clipboard for manual paste
             return ActionResult.SuccessResult("Blip opened — paste with Ctrl+V");

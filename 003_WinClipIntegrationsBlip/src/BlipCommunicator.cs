@@ -151,7 +151,8 @@ public class BlipCommunicator : IBlipCommunicator
                     CreateNoWindow = false
                 };
 
-                System.Diagnostics.Process.Start(startInfo);
+                // Only the launch matters here, so the returned process handle is released at once.
+                System.Diagnostics.Process.Start(startInfo)?.Dispose();
             }
 
             // Wait for Blip to initialize and create the IPC pipe

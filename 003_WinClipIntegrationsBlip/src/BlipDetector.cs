@@ -138,6 +138,8 @@ public class BlipDetector : IBlipDetector
                     if (!string.IsNullOrEmpty(filePath) && File.Exists(filePath))
                     {
                         _executablePathCache = filePath;
+                        // Returning early skips the later processes, so they are released here.
+                        foreach (var other in processes) other.Dispose();
                         return _executablePathCache;
                     }
                 }
