@@ -250,10 +250,10 @@ public sealed class TrayIcon : IDisposable
         }
         finally
         {
-            // Always re-enables the item. Its text matches its click handler: the update found
-            // here, else the idle "Check for Updates...".
+            // Always re-enables the item. An update found here has already set the item's text
+            // to match its download handler; otherwise the idle text comes back.
             _checkingForUpdate = false;
-            _updateItem.Text = _pendingUpdate != null ? $"Update to v{_pendingUpdate.Version}..." : "Check for Updates...";
+            if (_pendingUpdate == null) _updateItem.Text = "Check for Updates...";
             _updateItem.Enabled = true;
         }
     }
