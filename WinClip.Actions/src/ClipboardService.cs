@@ -55,9 +55,6 @@ public class ClipboardService : IClipboardService
         // Small delay to let PowerToys' clipboard hook release its lock
         Thread.Sleep(20);
 
-        // Stays false only when retries is zero or less, in which case no attempt is made.
-        bool result = false;
-        
         for (int i = 0; i < retries; i++)
         {
             try
@@ -77,6 +74,7 @@ public class ClipboardService : IClipboardService
             }
         }
 
-        return result;
+        // Reached only when retries is zero or less, in which case no attempt is made.
+        return false;
     }
 }

@@ -98,7 +98,7 @@ public class ColorConvertAction : IAction, IContextualAction
             }
 
             // Generate all three formats
-            var hex2 = $"#{r:X2}{g:X2}{b:X2}".ToLowerInvariant();
+            var hexStr = $"#{r:X2}{g:X2}{b:X2}".ToLowerInvariant();
             var rgbStr = $"rgb({r}, {g}, {b})";
             // HSL output is recomputed from the rounded RGB, so it can differ slightly from an
             // hsl() input.
@@ -106,10 +106,10 @@ public class ColorConvertAction : IAction, IContextualAction
             var hslStr = $"hsl({h2}, {s2}%, {l2}%)";
 
             // The formats are separated by a bare "\n", not Environment.NewLine.
-            var result = $"{hex2}\n{rgbStr}\n{hslStr}";
+            var result = $"{hexStr}\n{rgbStr}\n{hslStr}";
             ClipboardService.Set(result);
 
-            return Task.FromResult(ActionResult.SuccessResult($"{hex2} / {rgbStr} / {hslStr}"));
+            return Task.FromResult(ActionResult.SuccessResult($"{hexStr} / {rgbStr} / {hslStr}"));
         }
         catch (Exception ex)
         {

@@ -160,13 +160,12 @@ public class CsvJsonConvertAction : IAction, IContextualAction
                 {
                     // Strings are written unquoted and null as empty. Numbers, booleans and nested
                     // objects or arrays are written as their raw JSON text.
-                    var str = val.ValueKind switch
+                    return val.ValueKind switch
                     {
                         JsonValueKind.String => val.GetString() ?? "",
                         JsonValueKind.Null => "",
                         _ => val.GetRawText()
                     };
-                    return str;
                 }
                 return "";
             });

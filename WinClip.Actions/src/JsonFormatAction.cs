@@ -54,8 +54,6 @@ public class JsonFormatAction : IAction, IContextualAction
             // Parse to validate
             using var doc = JsonDocument.Parse(selectedText);
 
-            string formatted;
-
             using var stream = new MemoryStream();
             // The inner using disposes, and so flushes, the writer before stream.ToArray. Reading
             // the stream earlier could return partial output.
@@ -67,7 +65,7 @@ public class JsonFormatAction : IAction, IContextualAction
             {
                 doc.RootElement.WriteTo(writer);
             }
-            formatted = System.Text.Encoding.UTF8.GetString(stream.ToArray());
+            var formatted = System.Text.Encoding.UTF8.GetString(stream.ToArray());
 
             ClipboardService.Set(formatted, 30);
 

@@ -85,7 +85,7 @@ public class NumberBaseConvertAction : IAction, IContextualAction
 
             ClipboardService.Set(output);
             return Task.FromResult(ActionResult.SuccessResult(
-                $"Converted from " + detected + " — all bases copied"));
+                $"Converted from {detected} — all bases copied"));
         }
         catch (OverflowException)
         {

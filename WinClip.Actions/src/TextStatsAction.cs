@@ -47,8 +47,7 @@ public class TextStatsAction : IAction
             var uniqueWords = words.Select(m => m.Value.ToLowerInvariant()).Distinct().Count();
 
             // Sentence count
-            var sentenceMatches = SentencePattern.Matches(selectedText);
-            var sentenceCount = sentenceMatches.Count;
+            var sentenceCount = SentencePattern.Matches(selectedText).Count;
             if (sentenceCount == 0 && wordCount > 0)
                 sentenceCount = 1; // At least one sentence if there are words
 

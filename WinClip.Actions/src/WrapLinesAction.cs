@@ -15,7 +15,7 @@ namespace WinClip.Actions
 
         public string Name => _mode switch
         {
-            WrapMode.Wrap => "Wrap Lines (80 cols)",
+            WrapMode.Wrap => $"Wrap Lines ({WrapWidth} cols)",
             WrapMode.Unwrap => "Unwrap to Single Line",
             _ => "Wrap Lines"
         };
@@ -97,21 +97,21 @@ namespace WinClip.Actions
                 }
 
                 var sb = new StringBuilder();
-                int currentLine = 0;
+                int currentLineLength = 0;
 
                 foreach (var word in words)
                 {
                     // The first word on a line is placed even if it is longer than maxWidth, so
                     // one very long word overflows instead of being split.
-                    if (currentLine == 0)
+                    if (currentLineLength == 0)
                     {
                         sb.Append(word);
-                        currentLine = word.Length;
+                        currentLineLength = word.Length;
                     }
-                    else if (currentLine + 1 + word.Length <= maxWidth)
+                    else if (currentLineLength + 1 + word.Length <= maxWidth)
                     {
                         sb.Append(' ').Append(word);
-                        currentLine += 1 + word.Length;
+                        currentLineLength += 1 + word.Length;
                     }
                     else
                     {
@@ -119,7 +119,7 @@ namespace WinClip.Actions
                         // separator used in the join below.
                         sb.AppendLine();
                         sb.Append(word);
-                        currentLine = word.Length;
+                        currentLineLength = word.Length;
                     }
                 }
 
