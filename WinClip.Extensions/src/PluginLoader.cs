@@ -6,7 +6,7 @@ using WinClip.Actions;
 namespace WinClip.Extensions;
 
 /// <summary>
-/// Discovers and loads extensions from the plugins/ directory.
+/// Discovers and loads extensions from an extensions directory, one folder with a plugin.json each.
 /// </summary>
 public class PluginLoader
 {

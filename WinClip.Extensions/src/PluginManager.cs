@@ -157,5 +157,4 @@ public class PluginManager : IDisposable
         }
         _extensions.Clear();
     }
-
 }
