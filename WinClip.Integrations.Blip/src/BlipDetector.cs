@@ -20,7 +20,7 @@ public class BlipDetector : IBlipDetector
     public bool IsInstalled()
     {
         // Return cached result if available
-        if (_isInstalledCache.HasValue && _isInstalledCache.Value == true)
+        if (_isInstalledCache == true)
         {
             return true;
         }
