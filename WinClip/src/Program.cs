@@ -33,7 +33,7 @@ public class Program
                 services.AddSingleton<ISelectionMonitorService, SelectionMonitorService>();
                 // Register ActionRegistry as the shared implementation for Core.IActionRegistry
                 services.AddSingleton<WinClip.Core.Services.IActionRegistry, WinClip.Core.Services.ActionRegistry>();
-                services.AddSingleton<WinClip.Extensions.FeatureGate>();
+                services.AddSingleton<FeatureGate>();
                 
                 // Extension framework
                 services.AddSingleton<PluginLoader>();
@@ -144,12 +144,12 @@ public class Program
             (host.Services.GetRequiredService<IConfiguration>() as IConfigurationRoot)?.Reload();
         }
 
-        // Discover extensions (from plugins folder)
+        // Discover extensions (from the extensions folder)
         var pluginManager = host.Services.GetRequiredService<PluginManager>();
         var browserService = host.Services.GetRequiredService<IBrowserService>();
         // A single configuration instance is shared by every action below, so the reload after the
         // AI migration above is visible to all of them.
-        var config = host.Services.GetRequiredService<Microsoft.Extensions.Configuration.IConfiguration>();
+        var config = host.Services.GetRequiredService<IConfiguration>();
 
         // Load extensions from the extensions directory. Failures here must not
         // prevent built-in actions from being registered.

@@ -1,7 +1,4 @@
 using System;
-using Microsoft.Extensions.Hosting;
-using Microsoft.Extensions.Logging;
-using Microsoft.Win32;
 using WinClip.Models;
 
 namespace WinClip.Services;

@@ -1,10 +1,3 @@
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
-using Microsoft.Extensions.Logging;
-using System.Windows;
-using System.Windows.Controls;
-using WinClip.Models;
-
 namespace WinClip.Services;
 
 /// <summary>

@@ -232,7 +232,6 @@ public sealed class SettingsManager : IClockMarkStore
     /// Pins or unpins an action by its name.
     /// Returns true if the action is now pinned, false if it was unpinned (or was never pinned).
     /// </summary>
-
     public bool TogglePinnedAction(string actionName)
     {
         // Blank names are refused before any change, so no empty entry is ever pinned.
@@ -326,7 +325,7 @@ public sealed class SettingsManager : IClockMarkStore
             if (File.Exists(appSettingsPath))
             {
                 string json = File.ReadAllText(appSettingsPath);
-                root = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, object?>>(json,
+                root = JsonSerializer.Deserialize<Dictionary<string, object?>>(json,
                     new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
             }
             else
@@ -380,7 +379,7 @@ public sealed class SettingsManager : IClockMarkStore
 
             // Leaves under other top-level keys were read as JsonElement, so they are written back
             // unchanged; this write is direct, with no temp file.
-            string output = System.Text.Json.JsonSerializer.Serialize(root, new JsonSerializerOptions { WriteIndented = true });
+            string output = JsonSerializer.Serialize(root, new JsonSerializerOptions { WriteIndented = true });
             File.WriteAllText(appSettingsPath, output);
 
             _logger?.LogInformation("AI settings synced to appsettings.json");

@@ -61,8 +61,8 @@ public sealed class TelemetryClient : IDisposable
         }
 
         // A whitespace-only domain counts as unset and falls back to the default.
-        var domain = !string.IsNullOrWhiteSpace(_settings?.TelemetryDomain)
-            ? _settings!.TelemetryDomain
+        var domain = !string.IsNullOrWhiteSpace(_settings.TelemetryDomain)
+            ? _settings.TelemetryDomain
             : DefaultDomain;
         var version = AppInfo.DisplayVersion;
 

@@ -151,7 +151,7 @@ internal static class UpdateFeed
             // of rejecting the feed.
             long? size = TryGetInt64(installer, "size", out var sizeValue) && sizeValue > 0
                 ? sizeValue
-                : (long?)null;
+                : null;
 
             // A missing or non-https release notes URL falls back to a fixed page rather than
             // failing.

@@ -20,7 +20,7 @@ public partial class AIPreviewWindow : Window
     private readonly DispatcherTimer _autoCloseTimer;
     private bool _closing;
 
-    private Button? CopyResultButton;
+    private Button? _copyResultButton;
     private string _manualCopyText = "";
 
     private AIPreviewWindow()
@@ -85,7 +85,7 @@ public partial class AIPreviewWindow : Window
             TitleText.Text = actionName + "…";
             StatusText.Text = "Working with your AI provider";
             // A reused window hides the previous result's Copy button while this action runs.
-            if (CopyResultButton != null) CopyResultButton.Visibility = Visibility.Collapsed;
+            if (_copyResultButton != null) _copyResultButton.Visibility = Visibility.Collapsed;
             // The second argument makes the storyboard controllable, which Stop(this) in the other
             // states needs.
             _spinStoryboard.Begin(this, true);
@@ -127,30 +127,30 @@ public partial class AIPreviewWindow : Window
 
             // The button is created once and reused; later calls only re-enable it, so repeated
             // manual-copy results never stack buttons.
-            if (CopyResultButton == null)
+            if (_copyResultButton == null)
             {
-                CopyResultButton = new Button
+                _copyResultButton = new Button
                 {
                     Content = "Copy",
                     FontSize = 12,
                     Padding = new Thickness(12, 4, 12, 4),
                     Margin = new Thickness(0, 8, 0, 0),
-                    HorizontalAlignment = System.Windows.HorizontalAlignment.Center,
-                    Background = System.Windows.Media.Brushes.Transparent,
+                    HorizontalAlignment = HorizontalAlignment.Center,
+                    Background = Brushes.Transparent,
                     BorderBrush = new SolidColorBrush(GlyphBrush.Color),
                     BorderThickness = new Thickness(1),
                     Foreground = new SolidColorBrush(GlyphBrush.Color),
                     Cursor = Cursors.Hand
                 };
-                CopyResultButton.Click += (_, _) =>
+                _copyResultButton.Click += (_, _) =>
                 {
                     // The click handler runs on the UI thread, so StatusText and the button can be
                     // touched directly.
                     if (ClipboardService.TrySet(_manualCopyText, 30))
                     {
                         StatusText.Text = "Copied to clipboard";
-                        CopyResultButton.IsEnabled = false;
-                        CopyResultButton.Content = "Copied";
+                        _copyResultButton.IsEnabled = false;
+                        _copyResultButton.Content = "Copied";
                         ScheduleAutoClose(TimeSpan.FromSeconds(1.5));
                     }
                     else
@@ -158,13 +158,13 @@ public partial class AIPreviewWindow : Window
                         StatusText.Text = "Clipboard still busy — try again in a moment";
                     }
                 };
-                ((StackPanel)StatusText.Parent).Children.Add(CopyResultButton);
+                ((StackPanel)StatusText.Parent).Children.Add(_copyResultButton);
             }
             else
             {
-                CopyResultButton.IsEnabled = true;
-                CopyResultButton.Content = "Copy";
-                CopyResultButton.Visibility = Visibility.Visible;
+                _copyResultButton.IsEnabled = true;
+                _copyResultButton.Content = "Copy";
+                _copyResultButton.Visibility = Visibility.Visible;
             }
             // A manual-copy result stays open until the user copies, so any pending auto-close is
             // cancelled.

@@ -43,7 +43,7 @@ public static class ThemeDetector
     /// </summary>
     public static PopupThemeKind GetSystemDefault()
     {
-        // This only ever yields Light or Dark, never FollowSystem. That is why GetColors can
+        // This only ever yields Light or Dark, never System. That is why GetColors can
         // substitute the result without looping.
         return IsDarkMode() ? PopupThemeKind.Dark : PopupThemeKind.Light;
     }

@@ -13,6 +13,7 @@ using System.Windows.Media.Effects;
 using System.Windows.Threading;
 using WinClip.Actions;
 using WinClip.Native;
+using WinClip.Services;
 
 namespace WinClip.UI;
 
@@ -110,7 +111,7 @@ public partial class PopupWindow : Window
     public PopupWindow() : this(PopupThemeKind.System) { }
 
     // Names of the pinned actions, shown as buttons in the popup strip.
-    public IReadOnlyList<string> PinnedActionIds { get; set; } = System.Array.Empty<string>();
+    public IReadOnlyList<string> PinnedActionIds { get; set; } = Array.Empty<string>();
 
     // Invocation counts for popularity sorting in the flyout.
     public IReadOnlyDictionary<string, int> ActionInvocationCounts { get; set; } = new Dictionary<string, int>();
@@ -531,7 +532,7 @@ public partial class PopupWindow : Window
 
     private void AddActionSeparator()
     {
-        var ts = new Border
+        var separator = new Border
         {
             Width = 1, Height = 16,
             Background = _sepBrush,
@@ -539,7 +540,7 @@ public partial class PopupWindow : Window
             VerticalAlignment = VerticalAlignment.Center,
             Opacity = 0.4
         };
-        ActionPanel.Children.Add(ts);
+        ActionPanel.Children.Add(separator);
     }
 
     /// <summary>
@@ -550,7 +551,7 @@ public partial class PopupWindow : Window
     private void AddExpandArrowButton(List<IAction> allActions)
     {
         // Sort by popularity (invocation count descending) if we have counts
-        if (ActionInvocationCounts.Count > 0 && ActionInvocationCounts.Values.Any(c => c >= 3))
+        if (ActionInvocationCounts.Count > 0 && ActionInvocationCounts.Values.Any(c => c >= UserSettings.FlyoutUsageSortThreshold))
         {
             allActions = allActions.OrderByDescending(a => ActionInvocationCounts.GetValueOrDefault(a.Name, 0))
                                   .ThenBy(a => a.Name, StringComparer.OrdinalIgnoreCase)
@@ -637,7 +638,7 @@ public partial class PopupWindow : Window
             // Rounded popup background
             var pBg = (Color)ColorConverter.ConvertFromString(_colors.Background);
             var pBorder = (Color)ColorConverter.ConvertFromString(_colors.Border);
-            var borderWrapper = new Border
+            var border = new Border
             {
                 Background = new SolidColorBrush(pBg),
                 BorderBrush = new SolidColorBrush(pBorder),
@@ -654,7 +655,6 @@ public partial class PopupWindow : Window
                     Opacity = 0.35, Direction = 270
                 }
             };
-            var border = borderWrapper;
 
             // Flyout dismiss timer — stopped while the mouse is inside the flyout
             _flyoutDismissTimer?.Stop();
@@ -840,7 +840,7 @@ public partial class PopupWindow : Window
                                      action.Name.Contains(filter, StringComparison.OrdinalIgnoreCase);
                         btn.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
                         btn.Background = Brushes.Transparent;
-                    btn.Foreground = _textBrush;
+                        btn.Foreground = _textBrush;
                     }
                 }
             }
@@ -1284,16 +1284,18 @@ public partial class PopupWindow : Window
 
     private async void CopyButton_Click(object sender, RoutedEventArgs e)
     {
-        try {
-        await HandleCopyOrCut("✓", "Copied", () => CopyRequested?.Invoke());
+        try
+        {
+            await HandleCopyOrCut("✓", "Copied", () => CopyRequested?.Invoke());
         }
         catch (Exception) { }
     }
 
     private async void CutButton_Click(object sender, RoutedEventArgs e)
     {
-        try {
-        await HandleCopyOrCut("✂", "Cut", () => CutRequested?.Invoke());
+        try
+        {
+            await HandleCopyOrCut("✂", "Cut", () => CutRequested?.Invoke());
         }
         catch (Exception) { }
     }

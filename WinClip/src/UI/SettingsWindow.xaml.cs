@@ -645,11 +645,11 @@ public partial class SettingsWindow : Wpf.Ui.Controls.FluentWindow
         // provider shows the key field.
         var needsEndpoint = string.Equals(provider, "lmstudio", StringComparison.OrdinalIgnoreCase);
 
-        AIApiKeyPanel!.Visibility = hasProvider && !needsEndpoint ? Visibility.Visible : Visibility.Collapsed;
-        AIEndpointPanel!.Visibility = needsEndpoint ? Visibility.Visible : Visibility.Collapsed;
-        AIModelPanel!.Visibility = hasProvider ? Visibility.Visible : Visibility.Collapsed;
+        AIApiKeyPanel.Visibility = hasProvider && !needsEndpoint ? Visibility.Visible : Visibility.Collapsed;
+        AIEndpointPanel.Visibility = needsEndpoint ? Visibility.Visible : Visibility.Collapsed;
+        AIModelPanel.Visibility = hasProvider ? Visibility.Visible : Visibility.Collapsed;
         // An empty tag means no provider. Only the provider combo remains visible.
-        AISavePanel!.Visibility = hasProvider ? Visibility.Visible : Visibility.Collapsed;
+        AISavePanel.Visibility = hasProvider ? Visibility.Visible : Visibility.Collapsed;
 
         // Set default endpoint for LM Studio if empty
         if (needsEndpoint && string.IsNullOrWhiteSpace(AIEndpointInput.Text))

@@ -150,7 +150,7 @@ public sealed class TrayIcon : IDisposable
     {
         var menu = new ToolStripMenuItem("Theme");
         var pick = _settings!.Theme;
-        // Map legacy values into the current 3-option enum.
+        // The menu offers three of the themes; the named palettes show as Dark.
         var current = pick switch
         {
             PopupThemeKind.System => PopupThemeKind.System,
@@ -435,7 +435,7 @@ public sealed class TrayIcon : IDisposable
                 return;
             }
 
-            var dlg = new System.Windows.Forms.SaveFileDialog
+            var dlg = new SaveFileDialog
             {
                 Title = "Save Clipboard Image",
                 Filter = "PNG Image (*.png)|*.png",
@@ -444,7 +444,7 @@ public sealed class TrayIcon : IDisposable
                 OverwritePrompt = true,
             };
             // Cancelling the dialog ends the action without any notification.
-            if (dlg.ShowDialog() != System.Windows.Forms.DialogResult.OK) return;
+            if (dlg.ShowDialog() != DialogResult.OK) return;
             var size = WinClip.Actions.Image.ClipboardImageService.SaveAsPng(dlg.FileName);
             // SaveAsPng returns a nullable size. A null result is reported as a failed save.
             if (size is long bytes)
@@ -452,7 +452,7 @@ public sealed class TrayIcon : IDisposable
                 _logger?.LogInformation("Saved clipboard image to {Path} ({Size} bytes)", dlg.FileName, bytes);
                 // Integer division rounds down, so 1500 bytes shows as 1 KB and anything under
                 // 1024 bytes shows as 0 KB.
-                ShowNotification("WinClip — Image saved", $"Saved {bytes / 1024} KB to {System.IO.Path.GetFileName(dlg.FileName)}.", ToolTipIcon.Info);
+                ShowNotification("WinClip — Image saved", $"Saved {bytes / 1024} KB to {Path.GetFileName(dlg.FileName)}.", ToolTipIcon.Info);
             }
             else
             {
@@ -513,7 +513,7 @@ public sealed class TrayIcon : IDisposable
             {
                 // This opens the WinClip folder under the user's roaming AppData. Failures are
                 // only logged.
-                var dir = System.IO.Path.Combine(
+                var dir = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "WinClip");
                 System.Diagnostics.Process.Start("explorer.exe", dir);
             }
@@ -530,7 +530,7 @@ public sealed class TrayIcon : IDisposable
         if (sender is not ToolStripMenuItem item || item.Tag is not string payload) return;
         try
         {
-            WinClip.Actions.ClipboardService.Set(payload, 30);
+            ClipboardService.Set(payload, 30);
             // Brief toast to confirm the copy
             var preview = payload.Length > 60 ? payload.Substring(0, 57) + "..." : payload;
             ShowNotification("Snippet copied", preview, ToolTipIcon.Info);
